@@ -1,0 +1,7 @@
+namespace QUATELIN.DataXfer
+{
+	public interface LoggerI
+	{
+		void WriteLog(string sMessage);
+	}
+}
