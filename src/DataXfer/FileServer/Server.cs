@@ -447,7 +447,7 @@ namespace QUATELIN.DataXfer.FileServer
 					{
 						zNewDir = new DirectoryInfo(strRequestedDir);
 						string strNewPath = zNewDir.FullName.ToUpper();
-						if (strNewPath.StartsWith(m_zServerInfo.LocalRoot.ToUpper()))
+						if (strNewPath.StartsWith(new DirectoryInfo(m_zServerInfo.LocalRoot).FullName.ToUpper()))
 						{
 							if (!strRequestedDir.EndsWith("\\"))
 							{
@@ -493,8 +493,8 @@ namespace QUATELIN.DataXfer.FileServer
 					string sRoot = Path.GetFullPath(m_zServerInfo.LocalRoot);
 					string sFull = Path.GetFullPath(sPath);
 
-					if (!sRoot.EndsWith("\\")) sRoot += "\\";
-					if (!sFull.EndsWith("\\")) sFull += "\\";
+					if (!sRoot.EndsWith(Path.DirectorySeparatorChar.ToString())) sRoot += Path.DirectorySeparatorChar;
+					if (!sFull.EndsWith(Path.DirectorySeparatorChar.ToString())) sFull += Path.DirectorySeparatorChar;
 
 					if (!sFull.StartsWith(sRoot, StringComparison.OrdinalIgnoreCase))
 						return false;
