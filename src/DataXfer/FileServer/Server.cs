@@ -933,6 +933,7 @@ namespace QUATELIN.DataXfer.FileServer
 		{
 
 			m_bShutDown = true;
+			m_bRun = false;
 			if (bForceShutdown == true)
 			{
 				m_zLogger.WriteLog("Forcing Shutdown...");
@@ -952,8 +953,6 @@ namespace QUATELIN.DataXfer.FileServer
 			}
 			else
 			{
-				m_bRun = false;
-
 				// create a dummy connection to kill the blocking accept []
 				Socket dummySocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				try
