@@ -246,6 +246,8 @@ public class ServerTests : IDisposable
 		zSocket.Send(Encoding.ASCII.GetBytes("cde"));
 
 		Expect(FileXfer.PH_SUB_RESPONSE_0BYTE_EOF, Command(zSocket, FileXfer.PH_SUB_COMMAND_RECV, "empty:0"));
+		Expect(FileXfer.PH_SUB_RESPONSE_NACK, Command(zSocket, FileXfer.PH_SUB_COMMAND_RECV, "a\\b:3"));
+		Expect(FileXfer.PH_SUB_RESPONSE_NACK, Command(zSocket, FileXfer.PH_SUB_COMMAND_RECV, "nolength"));
 		Assert.Equal("xyz", File.ReadAllText(Root("new")));
 		Assert.Equal("abcde", File.ReadAllText(Root("part")));
 		Assert.Equal(0, new FileInfo(Root("empty")).Length);
@@ -279,9 +281,18 @@ public class ServerTests : IDisposable
 		Socket zSocket = LoggedIn();
 		Expect(161, Command(zSocket, 99, ""));
 
-		zSocket.ReceiveTimeout = 500;
-		Assert.Null(Command(zSocket, 160, ""));
-		Assert.Null(Command(zSocket, FileXfer.PH_SUB_COMMAND_PING, ""));
+		// the server closes the session's socket, whether the client ends the session or leaves
+		Xfer(zSocket).TransmitHeader(FileXfer.PH_MAIN_COMMAND, 160);
+		Closed(zSocket);
+		zSocket = LoggedIn();
+		zSocket.Shutdown(SocketShutdown.Send);
+		Closed(zSocket);
+	}
+
+	// the server's sockets linger for no time, so its close resets the connection
+	static void Closed(Socket zSocket)
+	{
+		Assert.Equal(SocketError.ConnectionReset, Assert.Throws<SocketException>(() => zSocket.Receive(new Byte[1])).SocketErrorCode);
 	}
 
 	[Fact]
@@ -308,6 +319,11 @@ public class ServerTests : IDisposable
 
 		Start(true);
 		m_zServer.StopServer(true);
+		Assert.False(m_zServer.IsServerRunning());
 		Assert.Throws<SocketException>(() => Connect("127.0.0.1"));
+
+		// the same server starts again after a stop
+		Assert.True(m_zServer.StartServer());
+		LoggedIn();
 	}
 }

@@ -59,6 +59,7 @@ namespace QUATELIN.DataXfer.FileServer
 
 				if (m_bShutDown)
 				{
+					m_zSocket.Close();
 					return;
 				}
 
@@ -86,6 +87,9 @@ namespace QUATELIN.DataXfer.FileServer
 					else Disconnect("Password Failure");
 				}
 				catch (Exception){}
+
+				// the session is over: close its socket.
+				SetDone(true);
 
 			}
 
@@ -192,7 +196,7 @@ namespace QUATELIN.DataXfer.FileServer
 						break;
 						case 160:
 							SetActivityString("SUCCESS: Transaction Completed: Closing socket.");
-							SetDone(false);
+							SetDone(true);
 						break;
 						default:
 							m_zXfer.TransmitHeader(FileXfer.PH_MAIN_RESPONSE, 161);
@@ -591,11 +595,16 @@ namespace QUATELIN.DataXfer.FileServer
 					strLocalFile = strValues[0];
 					lngLength = Int64.Parse(strValues[1]);
 				}
-				else return false;
+				else
+				{
+					m_zXfer.TransmitHeader(FileXfer.PH_MAIN_RESPONSE, FileXfer.PH_SUB_RESPONSE_NACK);
+					return false;
+				}
 
 				// no directory overrides.
 				if ((0 <= strLocalFile.IndexOf("\\")) || !IsUnderRoot(m_sCurrentPath + strLocalFile, false))
 				{
+					m_zXfer.TransmitHeader(FileXfer.PH_MAIN_RESPONSE, FileXfer.PH_SUB_RESPONSE_NACK);
 					return false;
 				}
 
@@ -605,7 +614,11 @@ namespace QUATELIN.DataXfer.FileServer
 					{
 						File.Create(m_sCurrentPath + strLocalFile).Close();
 					}
-					catch (Exception){}
+					catch (Exception)
+					{
+						m_zXfer.TransmitHeader(FileXfer.PH_MAIN_RESPONSE, FileXfer.PH_SUB_RESPONSE_NACK);
+						return false;
+					}
 
 					// notify of 0 byte file.
 					m_zXfer.TransmitHeader(FileXfer.PH_MAIN_RESPONSE, FileXfer.PH_SUB_RESPONSE_0BYTE_EOF);
@@ -915,6 +928,7 @@ namespace QUATELIN.DataXfer.FileServer
 
 				m_zLogger.WriteLog("Server Started...");
 
+				m_bRun = true;
 				m_zServerThread.Start();
 
 				m_bShutDown = false;
@@ -950,6 +964,9 @@ namespace QUATELIN.DataXfer.FileServer
 					m_zServerThread.Abort();
 				}
 				catch(Exception){}
+
+				// the aborted thread can't mark its handle as invalid.
+				m_zServerThread = null;
 			}
 			else
 			{
