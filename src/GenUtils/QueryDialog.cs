@@ -622,6 +622,7 @@ namespace QUATELIN.GenUtils
                 {
                     zTextBox.Text = zBrowser.FileName;
                 }
+                zBrowser.Dispose();
             }
             else
             {
@@ -632,6 +633,7 @@ namespace QUATELIN.GenUtils
                 {
                     zTextBox.Text = zBrowser.SelectedPath;
                 }
+                zBrowser.Dispose();
             }
         }
 
@@ -648,6 +650,7 @@ namespace QUATELIN.GenUtils
 
         public void AllowResize()
         {
+            FormBorderStyle = FormBorderStyle.Sizable;
             MaximizeBox = true;
             // The minimum is the size at the time of the call. Calling before Load uses the height
             // before rows are fitted.
