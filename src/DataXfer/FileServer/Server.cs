@@ -100,7 +100,7 @@ namespace QUATELIN.DataXfer.FileServer
 				bool			bPassword = false;
 				int				len = 0;
 
-				if (m_zXfer.WaitOnResponse((byte)FileXfer.PH_MAIN_COMMAND, (byte)FileXfer.PH_SUB_COMMAND_READY))
+				if (m_zXfer.WaitOnResponse(FileXfer.PH_MAIN_COMMAND, FileXfer.PH_SUB_COMMAND_READY))
 				{
 					SetActivityString("Negotiating password...");
 
@@ -122,8 +122,8 @@ namespace QUATELIN.DataXfer.FileServer
 
 					// 2) wait for the key back and check 
 					arrayBuffer = m_zXfer.ReadHeader();
-					if ((FileXfer.PH_MAIN_CHALLENGE == arrayBuffer[0]) &&
-						(FileXfer.PH_SUB_CHALLENGE_DATA == arrayBuffer[1]))
+					if ((FileXfer.PH_MAIN_CHALLENGE == arrayBuffer[FileXfer.PH_MAIN_COMMAND_LOC]) &&
+						(FileXfer.PH_SUB_CHALLENGE_DATA == arrayBuffer[FileXfer.PH_SUB_COMMAND_LOC]))
 					{
 						len = m_zXfer.GetDataLength(arrayBuffer);
 						if (0 < len)
@@ -216,18 +216,18 @@ namespace QUATELIN.DataXfer.FileServer
 				MemoryStream zStream = null;
 
 				// send standard response.
-				m_zXfer.TransmitHeader(4, 8);
+				m_zXfer.TransmitHeader(FileXfer.PH_MAIN_RESPONSE, FileXfer.PH_SUB_RESPONSE_ACK);
 
-				if (m_zXfer.WaitOnResponse((byte)0, (byte)0))
+				if (m_zXfer.WaitOnResponse(FileXfer.PH_MAIN_COMMAND, FileXfer.PH_SUB_COMMAND_READY))
 				{
 					zStream = new MemoryStream();
 				
 					if (m_zServerInfo.ReadOnlyMode)
-						WriteValueToMemoryStream((byte)FileXfer.PH_MAIN_SERVER_READ_ONLY, "R", zStream);
-					else WriteValueToMemoryStream((byte)FileXfer.PH_MAIN_SERVER_READ_ONLY, "W", zStream);
+						WriteValueToMemoryStream(FileXfer.PH_MAIN_SERVER_READ_ONLY, "R", zStream);
+					else WriteValueToMemoryStream(FileXfer.PH_MAIN_SERVER_READ_ONLY, "W", zStream);
 
 					if (0 < m_zServerInfo.ConnectMessage.Length)
-						WriteValueToMemoryStream((byte)FileXfer.PH_MAIN_SERVER_CONNECT_TEXT, m_zServerInfo.ConnectMessage, zStream);
+						WriteValueToMemoryStream(FileXfer.PH_MAIN_SERVER_CONNECT_TEXT, m_zServerInfo.ConnectMessage, zStream);
 
 					// very trailing item.
 					WriteValueToMemoryStream(3, "0000", zStream);
@@ -555,11 +555,11 @@ namespace QUATELIN.DataXfer.FileServer
 					// send standard response.
 					m_zXfer.TransmitHeader(FileXfer.PH_MAIN_RESPONSE, FileXfer.PH_SUB_RESPONSE_ACK);
 
-					if (m_zXfer.WaitOnResponse((byte)0, (byte)0))
+					if (m_zXfer.WaitOnResponse(FileXfer.PH_MAIN_COMMAND, FileXfer.PH_SUB_COMMAND_READY))
 					{
 						bResponse = m_zXfer.WriteDataBlock(msDirs);
 
-						if (m_zXfer.WaitOnResponse((byte)0, (byte)0))
+						if (m_zXfer.WaitOnResponse(FileXfer.PH_MAIN_COMMAND, FileXfer.PH_SUB_COMMAND_READY))
 						{
 							bResponse &= m_zXfer.WriteDataBlock(ms);
 						}
@@ -725,7 +725,7 @@ namespace QUATELIN.DataXfer.FileServer
 					m_zXfer.TransmitHeaderData(FileXfer.PH_MAIN_RESPONSE, 
 						FileXfer.PH_SUB_RESPONSE_START, arrayBuffer, 0, arrayBuffer.Length);
 
-					if (m_zXfer.WaitOnResponse((byte)0, (byte)0))
+					if (m_zXfer.WaitOnResponse(FileXfer.PH_MAIN_COMMAND, FileXfer.PH_SUB_COMMAND_READY))
 					{
 						if (lngOffset > 0)
 							SetActivityString("File Request: Start Transfer : " + m_sCurrentPath + strRemoteFile + " : " + lngOffset);
