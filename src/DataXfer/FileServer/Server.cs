@@ -113,7 +113,7 @@ namespace QUATELIN.DataXfer.FileServer
 
 					// serialize the thing
 					zXMLSerializer.Serialize(zBufferStream, zParams);
-					zBufferStream.Seek(0, System.IO.SeekOrigin.Begin);
+					zBufferStream.Seek(0, SeekOrigin.Begin);
 
 					// OK, got the data... send it
 					arrayBuffer = zBufferStream.ToArray();
@@ -132,7 +132,7 @@ namespace QUATELIN.DataXfer.FileServer
 
 							m_zXfer.Read(arrayRSABuffer, 0, len);
 
-							bPassword = (m_zServerInfo.Password).Equals(m_zEncoder.GetString(zPubKey.Decrypt(arrayRSABuffer, false)));
+							bPassword = m_zServerInfo.Password.Equals(m_zEncoder.GetString(zPubKey.Decrypt(arrayRSABuffer, false)));
 						}
 					}
 				}
@@ -544,9 +544,8 @@ namespace QUATELIN.DataXfer.FileServer
 						// e.g. [name]|[length]|[last modified]:
 						strFile = arrayFiles[i].Name 
 							+ "|"
-							+ ""
 							+ arrayFiles[i].Length + "|"
-						    + "" + arrayFiles[i].LastWriteTime.Ticks + ":";
+							+ arrayFiles[i].LastWriteTime.Ticks + ":";
 						
 						arrayBuffer = m_zEncoder.GetBytes(strFile);
 						ms.Write(arrayBuffer, 0, arrayBuffer.Length);
@@ -970,7 +969,7 @@ namespace QUATELIN.DataXfer.FileServer
 			}
 			else
 			{
-				// create a dummy connection to kill the blocking accept []
+				// create a dummy connection to kill the blocking accept
 				Socket dummySocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				try
 				{
