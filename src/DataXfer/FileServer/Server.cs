@@ -148,9 +148,9 @@ namespace QUATELIN.DataXfer.FileServer
 			{
 				int iPostHeaderLength = 0;
 				Byte[] arrayPostHeader = null;
-				Byte byMotherHeader = arrayHeader[FileXfer.PH_MAIN_COMMAND_LOC];
+				Byte byCommand = arrayHeader[FileXfer.PH_MAIN_COMMAND_LOC];
 
-				if (byMotherHeader == FileXfer.PH_MAIN_COMMAND)
+				if (byCommand == FileXfer.PH_MAIN_COMMAND)
 				{
 					// if there's a post header, get it
 					iPostHeaderLength = m_zXfer.GetDataLength(arrayHeader);
@@ -161,8 +161,8 @@ namespace QUATELIN.DataXfer.FileServer
 						m_zXfer.Read(arrayPostHeader, 0, iPostHeaderLength);
 					}
 
-					byMotherHeader = arrayHeader[FileXfer.PH_SUB_COMMAND_LOC];
-					switch (byMotherHeader)
+					byCommand = arrayHeader[FileXfer.PH_SUB_COMMAND_LOC];
+					switch (byCommand)
 					{
 						case FileXfer.PH_SUB_COMMAND_PING:
 							m_zXfer.TransmitHeader(FileXfer.PH_MAIN_RESPONSE, FileXfer.PH_SUB_RESPONSE_ACK);
