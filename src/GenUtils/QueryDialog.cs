@@ -450,8 +450,6 @@ namespace QUATELIN.GenUtils
         /// </summary>
         public bool AddEnableControl( string sQueryKey, string sQueryKeyEnable )
         {
-            bool bReturn = false;
-
             if( m_zItemsTable.Contains(sQueryKey) && m_zItemsTable.Contains(sQueryKeyEnable) )
             {
                 ((QueryItem)m_zItemsTable[sQueryKey]).AddEnableControl((QueryItem)m_zItemsTable[sQueryKeyEnable]);
@@ -459,7 +457,7 @@ namespace QUATELIN.GenUtils
                 return true;
             }
 
-            return bReturn;
+            return false;
         }
 
         /// <summary>
@@ -528,8 +526,8 @@ namespace QUATELIN.GenUtils
             {
                 switch( zItem.Type )
                 {
-                    case (ControlType.ComboBox):
-                    case (ControlType.PullDownBox):
+                    case ControlType.ComboBox:
+                    case ControlType.PullDownBox:
                         return ((ComboBox)zItem.QueryControl).SelectedIndex;
                 }
 
@@ -547,9 +545,9 @@ namespace QUATELIN.GenUtils
             {
                 switch( zItem.Type )
                 {
-                    case (ControlType.TextBox):
-                    case (ControlType.ComboBox):
-                    case (ControlType.BrowseBox):
+                    case ControlType.TextBox:
+                    case ControlType.ComboBox:
+                    case ControlType.BrowseBox:
                         // PullDownBox is not accepted here, so it must be read with GetIndex.
                         return zItem.QueryControl.Text;
                 }
@@ -568,14 +566,14 @@ namespace QUATELIN.GenUtils
             {
                 switch( zItem.Type )
                 {
-                    case (ControlType.NumBox):
+                    case ControlType.NumBox:
                         return ((NumericUpDown)zItem.QueryControl).Value;
                 }
 
                 ThrowWrongTypeException();
             }
 
-            return (decimal)0.0f;
+            return 0;
         }
 
         private QueryItem GetQueryItem( string sQueryKey )
